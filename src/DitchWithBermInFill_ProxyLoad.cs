@@ -47,7 +47,10 @@ namespace Subassembly
                         compileNewProxy = true; // The template is newer than the proxy DLL, we need to recompile it.
                 }
                 else
-                    return; // Fail to compile a DLL since the template is missing.
+                {
+                    InitializeMethods(proxyAssemblyPath); // Can't recompile since the template is missing, so load the existing proxy DLL.
+                    return;
+                }
             }
                         
             // Compile the proxy template into DLL.

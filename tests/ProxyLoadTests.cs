@@ -61,6 +61,9 @@ namespace Subassembly.Tests
 
             File.SetLastWriteTime(template, proxyWriteTime.AddMinutes(1));
             Assert.Equal("Drawn" + Names + "\n", RunHost(folder, "Draw").Output);
+
+            File.Delete(template);
+            Assert.Equal("Drawn" + Names + "\n", RunHost(folder, "Draw").Output);
         }
 
         [Fact]
