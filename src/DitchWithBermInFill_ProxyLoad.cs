@@ -46,11 +46,7 @@ namespace Subassembly
                     if (proxyWriteTime < templateWriteTime)
                         compileNewProxy = true; // The template is newer than the proxy DLL, we need to recompile it.
                 }
-                else
-                {
-                    InitializeMethods(proxyAssemblyPath); // Can't recompile since the template is missing, so load the existing proxy DLL.
-                    return;
-                }
+                // If the template is missing, we can't recompile it, so the existing proxy DLL is loaded as it is.
             }
                         
             // Compile the proxy template into DLL.
